@@ -1,0 +1,55 @@
+using System;
+using Microsoft.VisualBasic;
+using Microsoft.Win32;
+
+namespace ClockSetter
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args == null || args.Length == 0) return;
+            if (string.IsNullOrEmpty(args[0])) return;
+
+            try
+            {
+                TimeSpan offset = TimeSpan.Parse(args[0]);
+                // A zero offset exits without changing the clock or writing anything.
+                if (offset.Ticks == 0) return;
+
+                try
+                {
+                    DateTime dtNow = DateTime.Now;
+                    // Setting TimeOfDay replaces only the clock time, so the date part of the
+                    // shifted value is dropped.
+                    DateAndTime.TimeOfDay = dtNow.Add(offset);
+
+                    int secsOffset = (int)Math.Round(offset.TotalSeconds);
+                    // Positive offset means the local clock was behind; rounding gives 1.6s as 2,
+                    // so " sec " then "2 sec's behind".
+                    string strOffset = Math.Abs(secsOffset) + " sec" + (Math.Abs(secsOffset) == 1 ? " " : "'s ") + (secsOffset < 0 ? "ahead" : "behind");
+                    string LastSync = "Last Sync: " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + ": (" + strOffset + ")";
+                    WriteLog(LastSync);
+                }
+                catch (Exception)
+                {
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            Environment.Exit(0);
+        }
+        static void WriteLog(string str)
+        {
+
+            RegistryKey skWRITELocalMachine = Registry.LocalMachine.OpenSubKey("Software", true);
+            // Writing under HKLM needs administrator rights; failures are swallowed by the
+            // enclosing catch.
+            RegistryKey skWRITE = skWRITELocalMachine.CreateSubKey("Sharp World Clock");
+            skWRITE.SetValue("ClockSyncInfo", str);
+        }
+
+    }
+}
