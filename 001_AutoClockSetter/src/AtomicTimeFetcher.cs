@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.ComponentModel;
+using System.Configuration;
 
 namespace AutoClockSetter
 {
@@ -178,6 +179,14 @@ namespace AutoClockSetter
                 "time-b.nist.gov",  "nist1.aol-va.symmetricom.com", 
                  "nist1-chi.ustiming.org", "nist.expertsmi.com", 
                  "nist1.columbiacountyga.gov", "nist.netservicesgroup.com" };
+
+            //the setting "servers" (comma-separated) replaces the built-in list
+            string setting = ConfigurationManager.AppSettings["servers"];
+            if (!string.IsNullOrEmpty(setting))
+            {
+                servers = setting.Split(',');
+                max = servers.Length;
+            }
         }      
 
     }
