@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using AutoClockSetter;
 using Microsoft.Win32;
 using Xunit;
@@ -13,6 +12,7 @@ namespace Tests
     public class ClockSetterTests
     {
         private const string Key = @"Software\Sharp World Clock";
+        private static readonly string OutputFolder = AppDomain.CurrentDomain.BaseDirectory;
 
         //Mono keeps a registry key's values per AppDomain while a key to it is open (Functions.WriteLog leaves
         //its keys open) and saves them a few seconds after a change: this saves them now
@@ -26,8 +26,7 @@ namespace Tests
         internal static string LastSync()
         {
             SaveRegistry();
-            string directory = Path.GetDirectoryName(typeof(ClockSetterTests).Assembly.Location);
-            AppDomain domain = AppDomain.CreateDomain("registry", null, new AppDomainSetup { ApplicationBase = directory });
+            AppDomain domain = AppDomain.CreateDomain("registry", null, new AppDomainSetup { ApplicationBase = OutputFolder });
             try
             {
                 domain.DoCallBack(ReadLastSync);
@@ -53,7 +52,7 @@ namespace Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+                WorkingDirectory = OutputFolder
             };
             using (Process process = Process.Start(start))
             {
