@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -24,10 +25,14 @@ namespace Tests
         }
 
         //runs Program's timer work with the stub daytime server on 127.0.0.1 (App.config also names 127.0.0.2,
-        //where nothing listens) and waits for a good answer or for both servers to have answered
-        private static void Sync(int offsetSeconds, string health)
+        //where nothing listens), waits for a good answer or for both servers to have answered and returns what
+        //the clock stand-in printed
+        private static string Sync(int offsetSeconds, string health)
         {
             TcpListener server = DaytimeServer.Program.Start(IPAddress.Loopback, offsetSeconds, health);
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
             try
             {
                 Program program = new Program();
@@ -41,9 +46,11 @@ namespace Tests
                 };
                 Call(program, "timer_Elapsed", null, null);
                 Assert.True(done.Wait(10000));
+                return output.ToString();
             }
             finally
             {
+                Console.SetOut(console);
                 server.Stop();
             }
         }
@@ -54,6 +61,9 @@ namespace Tests
             Functions.WriteLog("before");
             Sync(42, "0");
             Assert.EndsWith("(42 sec's behind)", ClockSetterTests.LastSync());
+
+            //a day's offset moves the date too
+            Assert.StartsWith(ClockSetterTests.DateSet(DateTime.Now.AddDays(1)), Sync(86400, "0"));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using AutoClockSetter;
 using Microsoft.Win32;
 using Xunit;
@@ -14,40 +15,22 @@ namespace Tests
         private const string Key = @"Software\Sharp World Clock";
         private static readonly string OutputFolder = AppDomain.CurrentDomain.BaseDirectory;
 
-        //Mono keeps a registry key's values per AppDomain while a key to it is open (Functions.WriteLog leaves
-        //its keys open) and saves them a few seconds after a change: this saves them now
-        private static void SaveRegistry()
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
-                key.Flush();
-        }
-
-        //reads the saved value in a new AppDomain
+        //reads the line that WriteLog saved
         internal static string LastSync()
         {
-            SaveRegistry();
-            AppDomain domain = AppDomain.CreateDomain("registry", null, new AppDomainSetup { ApplicationBase = OutputFolder });
-            try
-            {
-                domain.DoCallBack(ReadLastSync);
-                return (string)domain.GetData("LastSync");
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
+                return (string)key.GetValue("ClockSyncInfo");
         }
 
-        private static void ReadLastSync()
+        //what the clock stand-in prints when the date is set to that of the given time
+        internal static string DateSet(DateTime time)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
-                AppDomain.CurrentDomain.SetData("LastSync", key.GetValue("ClockSyncInfo"));
+            return "Date set to " + time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         //runs ClockSetter.exe under mono (its Main ends in Environment.Exit) and returns what it printed
         private static string Run(string offset)
         {
-            SaveRegistry();
             ProcessStartInfo start = new ProcessStartInfo("mono", "ClockSetter.exe " + offset)
             {
                 UseShellExecute = false,
@@ -69,10 +52,14 @@ namespace Tests
             Functions.WriteLog("before");
             string output = Run("00:00:05");
             TimeSpan expected = DateTime.Now.AddSeconds(5).TimeOfDay;
+            int clock = output.IndexOf("Clock set to ");
 
-            Assert.StartsWith("Clock set to ", output);
-            Assert.InRange((expected - TimeSpan.Parse(output.Substring(13))).TotalSeconds, 0, 3);
+            Assert.True(clock >= 0);
+            Assert.InRange((expected - TimeSpan.Parse(output.Substring(clock + 13))).TotalSeconds, 0, 3);
             Assert.EndsWith("(5 sec's behind)", LastSync());
+
+            //an offset past midnight moves the date too
+            Assert.StartsWith(DateSet(DateTime.Now.AddDays(1)), Run("1.00:00:00"));
         }
 
         [Fact]

@@ -113,18 +113,22 @@ namespace AutoClockSetter
 
         private void RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Cancelled || cancelled)
-                return;
-
-            //set the result
-            response = (ServerDateTime)e.Result;
-
-            //send a response back
-            OnTimeFetched();
-
-            if (response.dateTime != DateTime.MinValue)
+            //workers may complete at once on pool threads: one at a time, so each handler reads its own response
+            lock (this)
             {
-                CancelAll();
+                if (e.Cancelled || cancelled)
+                    return;
+
+                //set the result
+                response = (ServerDateTime)e.Result;
+
+                //send a response back
+                OnTimeFetched();
+
+                if (response.dateTime != DateTime.MinValue)
+                {
+                    CancelAll();
+                }
             }
         }
 

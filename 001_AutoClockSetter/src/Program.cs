@@ -131,7 +131,9 @@ namespace AutoClockSetter
 
             try
             {
-                Microsoft.VisualBasic.DateAndTime.TimeOfDay = DateTime.Now.Add(ts);
+                DateTime corrected = DateTime.Now.Add(ts);
+                Microsoft.VisualBasic.DateAndTime.Today = corrected;
+                Microsoft.VisualBasic.DateAndTime.TimeOfDay = corrected;
             }
             catch { }
 
@@ -146,9 +148,9 @@ namespace AutoClockSetter
     {
         public static void WriteLog(string str)
         {
-            Microsoft.Win32.RegistryKey localMachineKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true);
-            Microsoft.Win32.RegistryKey t = localMachineKey.CreateSubKey("Sharp World Clock");
-            t.SetValue("ClockSyncInfo", str);
+            using (Microsoft.Win32.RegistryKey localMachineKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true))
+            using (Microsoft.Win32.RegistryKey t = localMachineKey.CreateSubKey("Sharp World Clock"))
+                t.SetValue("ClockSyncInfo", str);
         }
         public static void WriteDebugText(string str)
         {

@@ -20,8 +20,8 @@ namespace ClockSetter
                 try
                 {
                     DateTime dtNow = DateTime.Now;
-                    // Setting TimeOfDay replaces only the clock time, so the date part of the
-                    // shifted value is dropped.
+                    // Today sets the date and TimeOfDay the clock time of the shifted value.
+                    DateAndTime.Today = dtNow.Add(offset);
                     DateAndTime.TimeOfDay = dtNow.Add(offset);
 
                     int secsOffset = (int)Math.Round(offset.TotalSeconds);
@@ -33,6 +33,8 @@ namespace ClockSetter
                 }
                 catch (Exception)
                 {
+                    // The clock or the registry could not be set.
+                    Environment.Exit(1);
                 }
             }
             catch (Exception)
@@ -44,11 +46,11 @@ namespace ClockSetter
         static void WriteLog(string str)
         {
 
-            RegistryKey skWRITELocalMachine = Registry.LocalMachine.OpenSubKey("Software", true);
-            // Writing under HKLM needs administrator rights; failures are swallowed by the
-            // enclosing catch.
-            RegistryKey skWRITE = skWRITELocalMachine.CreateSubKey("Sharp World Clock");
-            skWRITE.SetValue("ClockSyncInfo", str);
+            using (RegistryKey skWRITELocalMachine = Registry.LocalMachine.OpenSubKey("Software", true))
+            // Writing under HKLM needs administrator rights; failures are caught by the
+            // enclosing catch, which exits 1.
+            using (RegistryKey skWRITE = skWRITELocalMachine.CreateSubKey("Sharp World Clock"))
+                skWRITE.SetValue("ClockSyncInfo", str);
         }
 
     }
