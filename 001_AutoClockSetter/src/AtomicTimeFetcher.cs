@@ -83,8 +83,7 @@ namespace AutoClockSetter
                             int minute = Convert.ToInt32(arrTime[1]);
                             int second = Convert.ToInt32(arrTime[2]);
 
-                            DateTime dt = new DateTime(year, month, day, hour, minute, second);
-                            nistDateTime = dt;
+                            nistDateTime = new DateTime(year, month, day, hour, minute, second);
                             urlFlag = server;
                         }
                     }
@@ -175,9 +174,7 @@ namespace AutoClockSetter
 
         public AtomicTimeFetcher()
         {
-            DateTime now = DateTime.Now;
-
-            rnd = new Random(now.Millisecond);
+            rnd = new Random(DateTime.Now.Millisecond);
             servers = new string[] { "nist1-ny.ustiming.org", 
                  "nist1-nj.ustiming.org", "nist1-pa.ustiming.org",  "time-a.nist.gov", 
                 "time-b.nist.gov",  "nist1.aol-va.symmetricom.com", 
