@@ -25,8 +25,8 @@ namespace ClockSetter
                     DateAndTime.TimeOfDay = dtNow.Add(offset);
 
                     int secsOffset = (int)Math.Round(offset.TotalSeconds);
-                    // Positive offset means the local clock was behind; rounding gives 1.6s as 2,
-                    // so " sec " then "2 sec's behind".
+                    // A positive offset means the local clock was behind. The seconds are rounded,
+                    // so 1.6 s reads "2 sec's behind" and one second "1 sec behind".
                     string strOffset = Math.Abs(secsOffset) + " sec" + (Math.Abs(secsOffset) == 1 ? " " : "'s ") + (secsOffset < 0 ? "ahead" : "behind");
                     string LastSync = "Last Sync: " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + ": (" + strOffset + ")";
                     WriteLog(LastSync);
@@ -46,9 +46,9 @@ namespace ClockSetter
         static void WriteLog(string str)
         {
 
-            using (RegistryKey skWRITELocalMachine = Registry.LocalMachine.OpenSubKey("Software", true))
             // Writing under HKLM needs administrator rights; failures are caught by the
             // enclosing catch, which exits 1.
+            using (RegistryKey skWRITELocalMachine = Registry.LocalMachine.OpenSubKey("Software", true))
             using (RegistryKey skWRITE = skWRITELocalMachine.CreateSubKey("Sharp World Clock"))
                 skWRITE.SetValue("ClockSyncInfo", str);
         }
