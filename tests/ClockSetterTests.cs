@@ -52,10 +52,11 @@ namespace Tests
             Functions.WriteLog("before");
             string output = Run("00:00:05");
             TimeSpan expected = DateTime.Now.AddSeconds(5).TimeOfDay;
-            int clock = output.IndexOf("Clock set to ");
+            const string clockSet = "Clock set to ";
+            int clock = output.IndexOf(clockSet);
 
             Assert.True(clock >= 0);
-            Assert.InRange((expected - TimeSpan.Parse(output.Substring(clock + 13))).TotalSeconds, 0, 3);
+            Assert.InRange((expected - TimeSpan.Parse(output.Substring(clock + clockSet.Length))).TotalSeconds, 0, 3);
             Assert.EndsWith("(5 sec's behind)", LastSync());
 
             //an offset past midnight moves the date too
